@@ -34,8 +34,7 @@ public partial class plugin_update : System.Web.UI.Page
             //处理老课程版本升级关系。
             else if ("HandleOldCourse".Equals(action, StringComparison.CurrentCultureIgnoreCase))
             {
-                string result = COURSEManager.HandleOldCourse();
-                Response.Write(result);
+                HandleOldCourse();
             }
             //上传考试记录信息
             else if ("UploadExamData".Equals(action))
@@ -602,7 +601,7 @@ public partial class plugin_update : System.Web.UI.Page
     {
         string sql = "select * from course_list where isnull(DeleteFlag,0)=0 order by substring(coursecode,1,4),lastupdated ";
 
-        IDBHelper db = DBUtil.CreateInstance("", "server=203.0.113.10,4430;uid=<db-user>;pwd=<db-password>;database=NatureBanks;Max Pool Size=512;Connect Timeout=60");
+        IDBHelper db = DBUtil.CreateInstance("", System.Configuration.ConfigurationManager.ConnectionStrings["NatureBanks"].ConnectionString);
 
         DataTable courselist = new DataTable();
         db.Fill(courselist, sql);
@@ -2509,7 +2508,7 @@ public partial class plugin_update : System.Web.UI.Page
         {
             string cloudSql = "select id,name,coursecode,description,lastupdated,sn,revision,problemcount,author,maxUpdated,minUpdated from course_list where isnull(DeleteFlag,0)=0 order by substring(coursecode,1,4),lastupdated ";
 
-            IDBHelper db = DBUtil.CreateInstance("", "server=203.0.113.10,4430;uid=<db-user>;pwd=<db-password>;database=NatureBanks;Max Pool Size=512;Connect Timeout=60");
+            IDBHelper db = DBUtil.CreateInstance("", System.Configuration.ConfigurationManager.ConnectionStrings["NatureBanks"].ConnectionString);
 
             DataTable courselist = new DataTable();
             db.Fill(courselist, cloudSql);
