@@ -102,8 +102,9 @@ namespace SqlServer
                         r.Send(s);
                     }
                 }
-                catch (IOException)
+                catch (Exception ex)
                 {
+                    Console.Error.WriteLine("SqlServer: connection closed: " + ex.Message);
                 }
             }
         }
