@@ -38,6 +38,13 @@ public class SiteFixture : ICollectionFixture<SiteFixture>, IDisposable
         Bash("stop.sh");
     }
 
+    // Restarts the stand-ins and the site on the same run folder: the data stays, the site's caches start empty.
+    public void Restart()
+    {
+        Bash("start.sh");
+        SqlConnection.ClearAllPools();
+    }
+
     void Bash(string script)
     {
         ProcessStartInfo info = new ProcessStartInfo("bash", "\"" + Path.Combine(Repo, "scripts", script) + "\" \"" + RunDir + "\"")
@@ -59,27 +66,28 @@ public class SiteFixture : ICollectionFixture<SiteFixture>, IDisposable
     }
 
     // path is a site path such as "/plugin/update.aspx?action=x" (the site on :8080) or a whole URL.
-    public (int Status, string Body) Get(string path)
+    // cookies: a class's own sign-in; null uses the shared Cookies.
+    public (int Status, string Body) Get(string path, CookieContainer cookies = null)
     {
-        return Send("GET", path, null, null);
+        return Send("GET", path, null, null, cookies);
     }
 
     public (int Status, string Body) Post(string path, IDictionary<string, string> form)
     {
         string body = string.Join("&", form.Select(f => WebUtility.UrlEncode(f.Key) + "=" + WebUtility.UrlEncode(f.Value)));
-        return Send("POST", path, "application/x-www-form-urlencoded", Encoding.UTF8.GetBytes(body));
+        return Send("POST", path, "application/x-www-form-urlencoded", Encoding.UTF8.GetBytes(body), null);
     }
 
-    public (int Status, string Body) Post(string path, byte[] body, string contentType)
+    public (int Status, string Body) Post(string path, byte[] body, string contentType, CookieContainer cookies = null)
     {
-        return Send("POST", path, contentType, body);
+        return Send("POST", path, contentType, body, cookies);
     }
 
-    (int, string) Send(string method, string path, string contentType, byte[] body)
+    (int, string) Send(string method, string path, string contentType, byte[] body, CookieContainer cookies)
     {
         HttpWebRequest request = (HttpWebRequest)WebRequest.Create(path.StartsWith("http") ? path : "http://127.0.0.1:8080" + path);
         request.Method = method;
-        request.CookieContainer = Cookies;
+        request.CookieContainer = cookies ?? Cookies;
         request.Timeout = request.ReadWriteTimeout = 600000;
         if (body != null)
         {

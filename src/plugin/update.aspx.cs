@@ -2200,10 +2200,10 @@ public partial class plugin_update : System.Web.UI.Page
                     {
                         UploadStudentResults(paperSN, userName, EXAMDATA_RESULTS);
                     }
+                    totalstudentProblemCount = totalstudentProblemCount + EXAMDATA_RESULTS.Rows.Count;
                     EXAMDATA_RESULTS.Rows.Clear();
 
                 }
-                totalstudentProblemCount = totalstudentProblemCount + EXAMDATA_RESULTS.Rows.Count;
             }
         }
 
@@ -2211,6 +2211,7 @@ public partial class plugin_update : System.Web.UI.Page
         {
             UploadStudentResults(paperSN, "最后一组", EXAMDATA_RESULTS);
         }
+        totalstudentProblemCount = totalstudentProblemCount + EXAMDATA_RESULTS.Rows.Count;
         #endregion 
         UploadStudents(EXAMDATA_STUDENTS);
 
