@@ -10,7 +10,7 @@ namespace Nature.BLL
         public static PAPER GetPaper(int paperID)
         {
             IDBHelper db = DBUtil.GetInstance();
-            string sql = "select PAPERID,SN,PAPERSN,NAME,PWD,DESCRIPTION,DATEUSED,LASTUPDATED,CREATED,CREATEID,PROBLEMS,HIDEFLAG,TOTALSCORE,PASSINGSCORE from PAPER where PAPERID=@paperID";
+            string sql = "select PAPERID,SN,NAME,PWD,DESCRIPTION,DATEUSED,LASTUPDATED,CREATED,CREATEID,PROBLEMS,HIDEFLAG,TOTALSCORE,PASSINGSCORE from PAPER where PAPERID=@paperID";
             using (IDataReader reader = db.ExecuteReader(sql, db.MakeInParam("paperID", paperID)))
             {
                 if (!reader.Read())
@@ -20,10 +20,6 @@ namespace Nature.BLL
                 PAPER p = new PAPER();
                 p.PaperID = paperID;
                 p.SN = DBUtil.DB2Value(reader["SN"], "").ToString();
-                if (string.IsNullOrEmpty(p.SN))
-                {
-                    p.SN = DBUtil.DB2Value(reader["PAPERSN"], "").ToString();
-                }
                 p.Name = DBUtil.DB2Value(reader["NAME"], "").ToString();
                 p.Pwd = DBUtil.DB2Value(reader["PWD"], "").ToString();
                 p.Description = DBUtil.DB2Value(reader["DESCRIPTION"], "").ToString();

@@ -80,30 +80,22 @@ namespace Nature.DAL
         public static void Update_ProblemHash_V20(int startProblemID)
         {
             IDBHelper db = DBUtil.GetInstance();
-            int last = startProblemID;
-            while (true)
+            DataTable problems = new DataTable();
+            db.Fill(problems, "select PROBLEMID, DETAILS from PROBLEM where PROBLEMID>@start order by PROBLEMID", db.MakeInParam("start", startProblemID));
+            foreach (DataRow row in problems.Rows)
             {
-                DataTable problems = new DataTable();
-                db.Fill(problems, "select top 200 PROBLEMID, DETAILS from PROBLEM where PROBLEMID>@last order by PROBLEMID", db.MakeInParam("last", last));
-                if (problems.Rows.Count == 0)
+                int problemID = Convert.ToInt32(row["PROBLEMID"]);
+                XmlElement p = LoadDetails(problemID, DBUtil.DB2Value(row["DETAILS"], "").ToString());
+                if (p == null)
                 {
-                    break;
+                    continue;
                 }
-                foreach (DataRow row in problems.Rows)
+                List<string> subs = new List<string>();
+                foreach (XmlNode sub in p.SelectNodes("SUB"))
                 {
-                    last = Convert.ToInt32(row["PROBLEMID"]);
-                    XmlElement p = LoadDetails(last, DBUtil.DB2Value(row["DETAILS"], "").ToString());
-                    if (p == null)
-                    {
-                        continue;
-                    }
-                    List<string> subs = new List<string>();
-                    foreach (XmlNode sub in p.SelectNodes("SUB"))
-                    {
-                        subs.Add(sub.InnerText);
-                    }
-                    SaveHash(db, last, PROBLEMService.GetProblemHashString(GetMain(p), subs));
+                    subs.Add(sub.InnerText);
                 }
+                SaveHash(db, problemID, PROBLEMService.GetProblemHashString(GetMain(p), subs));
             }
         }
 
