@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
-using System.Web;
 using Nature.Common;
 
 namespace Nature.BLL
@@ -29,7 +28,7 @@ namespace Nature.BLL
 
         internal static string DataFolder(string name)
         {
-            string site = (HttpRuntime.AppDomainAppPath ?? AppDomain.CurrentDomain.BaseDirectory).TrimEnd('/', '\\');
+            string site = FileUtil.SitePath().TrimEnd('/', '\\');
             return Path.Combine(Directory.GetParent(site).FullName, "Data", name);
         }
     }

@@ -1,4 +1,6 @@
+using System;
 using System.IO;
+using System.Web;
 
 namespace Nature.Common
 {
@@ -7,6 +9,11 @@ namespace Nature.Common
         public static byte[] ReadFile(string path)
         {
             return File.ReadAllBytes(path);
+        }
+
+        internal static string SitePath()
+        {
+            return HttpRuntime.AppDomainAppPath ?? AppDomain.CurrentDomain.BaseDirectory;
         }
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Web;
 
 namespace Nature.Common
 {
@@ -14,7 +13,7 @@ namespace Nature.Common
         {
             try
             {
-                string folder = Path.Combine(SitePath(), "App_Data");
+                string folder = Path.Combine(FileUtil.SitePath(), "App_Data");
                 string line = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " [" + level + "] " + title + ": " + message + Environment.NewLine;
                 lock (locker)
                 {
@@ -25,18 +24,6 @@ namespace Nature.Common
             catch (Exception ex)
             {
                 Console.Error.WriteLine("Nature.Common.Logger: " + ex.Message);
-            }
-        }
-
-        private static string SitePath()
-        {
-            try
-            {
-                return HttpRuntime.AppDomainAppPath ?? AppDomain.CurrentDomain.BaseDirectory;
-            }
-            catch (Exception)
-            {
-                return AppDomain.CurrentDomain.BaseDirectory;
             }
         }
     }

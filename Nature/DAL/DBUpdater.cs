@@ -5,7 +5,6 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Web;
 using System.Xml;
 using Nature.BLL;
 using Nature.Common;
@@ -18,7 +17,7 @@ namespace Nature.DAL
 
         public static void UpgradeDatabase()
         {
-            string site = HttpRuntime.AppDomainAppPath ?? AppDomain.CurrentDomain.BaseDirectory;
+            string site = FileUtil.SitePath();
             string[] lines = File.ReadAllLines(Path.Combine(site, "App_Data", "NatureDB.sql"));
             IDBHelper db = DBUtil.GetInstance();
             StringBuilder sb = new StringBuilder();
