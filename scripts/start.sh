@@ -34,7 +34,7 @@ wait_port() # name port
 }
 
 cd "$repo"
-launch sqlserver mono stubs/SqlServer/bin/SqlServer.exe "$run/sql" NatureDB=src/App_Data/NatureDB.sql NatureBanks=stubs/NatureBanks.sql
+launch sqlserver mono stubs/SqlServer/bin/SqlServer.exe "$run/sql" NatureDB=src/App_Data/NatureDB.sql NatureDB=stubs/NatureDB-admin.sql NatureBanks=stubs/NatureBanks.sql
 wait_port sqlserver 1433
 launch fastcgi env MONO_IOMAP=all fastcgi-mono-server4 "/applications=127.0.0.1:8080:/:$repo/src/,127.0.0.1:8090:/:$repo/stubs/web/" /socket=tcp:127.0.0.1:9000
 wait_port fastcgi 9000

@@ -42,10 +42,13 @@ public class ExamDataTests : IDisposable
         Paper("", 4003, "<PAPER/>", 10, 0, -1);
         Sheet("", 4003, "stu4a", 5, Day);
         Paper("", 4004, "<PAPER/>", 10, 0, 0);
+        Paper("", 4007, "<PAPER/>", 10);
+        Sheet("", 4007, "stu4a", 5, Day);
         Dictionary<string, string> list = PaperList();
         Assert.Equal("PSN4001|CUST4|" + Day.AddDays(-1).ToString(T) + "|" + Day.AddHours(1).ToString(T) + "|0|100", list["4001"]);
         Assert.Equal("PSN4002|CUST4|" + Day.ToString(T) + "|" + Day.ToString(T) + "|1|50", list["4002"]);
         Assert.False(list.ContainsKey("4003") || list.ContainsKey("4004"));
+        Assert.EndsWith("|0|10", list["4007"]);
         Finish(4001, "PSN4001");
         Assert.Equal("PSN4001|1|3", string.Join("|", site.Rows("select PAPERSN,STUDENTCOUNT,STUDENTPROBLEMCOUNT from PAPERANALYSEUPLOADRECORD where PAPERID=4001").Rows[0].ItemArray));
         Assert.False(PaperList().ContainsKey("4001"));
@@ -85,8 +88,10 @@ public class ExamDataTests : IDisposable
         Sheet("", 4020, "stu4e", 13, Day);
         DataFile("Answers", "4020_stu4e_" + Day.ToString("yyyyMMddHHmmss") + ".gresults", R((4021, 3), (4022, 10)));
         Sheet("", 4020, "stu4f", 0, Day);
+        Sheet("", 4020, "stu4j", 1, Day, "{\"4021\":1}");
         Assert.Equal(new[] { Row(4021, 5, 3), Row(4022, 10, 10) }, Results(4020, "stu4e"));
         Assert.Empty(Results(4020, "stu4f"));
+        Assert.Empty(Results(4020, "stu4j"));
     }
 
     [Fact]
@@ -112,6 +117,10 @@ public class ExamDataTests : IDisposable
         DataFile("Answers", "4040_stu4i.gresults", R((4041, 4)));
         Assert.Equal(new[] { Row(4041, 5, 4) }, Results(4040, "stu4i"));
         Assert.Equal(new[] { "PSN4040", "stu4i|4" }, Students(4040));
+        Paper("_DELETE", 4045, Xml(P(4046, 5)), 5);
+        Problem(4046);
+        Sheet("_DELETE", 4045, "stu4k", 3, Day, R((4046, 3)));
+        Assert.Equal(new[] { Row(4046, 5, 3) }, Results(4045, "stu4k"));
     }
 
     void Paper(string table, int id, string problems, double total, int hide = 0, int? mode = null)

@@ -16,7 +16,7 @@ public class SiteFixture : ICollectionFixture<SiteFixture>, IDisposable
 {
     public readonly string Repo;
     public readonly string RunDir = Path.Combine(Path.GetTempPath(), "nature-tests-run");
-    public readonly CookieContainer Cookies = new CookieContainer();
+    public readonly CookieContainer Cookies = new CookieContainer(); // signed in as admin
 
     public SiteFixture()
     {
@@ -31,6 +31,7 @@ public class SiteFixture : ICollectionFixture<SiteFixture>, IDisposable
             Directory.Delete(RunDir, true);
         }
         Bash("start.sh");
+        Get("http://127.0.0.1:8090/signin.aspx?name=admin"); // the administrator of stubs/NatureDB-admin.sql
     }
 
     public void Dispose()

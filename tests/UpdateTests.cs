@@ -135,7 +135,7 @@ public class UpdateTests : IDisposable
     }
 
     [Fact]
-    public void HandleResultsScoresFromResultsAndStopsAtStudentWithoutThem()
+    public void HandleResultsScoresFromResultsAndSkipsStudentWithoutThem()
     {
         Exam(6100, null, 6100);
         Action("HandleResults");
@@ -144,7 +144,7 @@ public class UpdateTests : IDisposable
         try
         {
             Assert.Contains("处理PaperID：6200，StudentUserID：6200，学生没有答案。", Action("HandleResults"));
-            Assert.Equal("/0 /", Value("select SCORE, SCORED from TESTRESULTS where STUDENTUSERID=6201 order by PROBLEMID"));
+            Assert.Equal("5/1 1.5/1", Value("select SCORE, SCORED from TESTRESULTS where STUDENTUSERID=6201 order by PROBLEMID"));
         }
         finally
         {

@@ -91,9 +91,21 @@ public class UploadTests
         Assert.Equal(2, Convert.ToInt32(Record(5000, "STUDENTCOUNT")));
         Assert.Equal(4, Convert.ToInt32(Record(5000, "STUDENTPROBLEMCOUNT")));
         Assert.Single(Store("SavePaperAnalyseRecord").Split('\n'), l => l.Contains("\"paperid\":5000,\"sn\":\"P5000\""));
-        Assert.Contains("\"UserName\":\"u5000_1\"", Store("SaveExamStudents"));
+        Assert.Matches("\"UserName\":\"u5000_1\"[^}]*\"CommitTime\":\"[^\"]*2024", Store("SaveExamStudents"));
         Assert.Contains("{\"PaperSN\":\"P5000\",\"UserName\":\"u5000_1\",\"ProblemSN\":\"S5001\",\"ProblemHash\":\"" + Hex(5001)
             + "\",\"BasicType\":\"1\",\"CourseSN\":\"C5000\",\"CourseCode\":\"0007A5up\",\"FullScore\":\"2\",\"GetScore\":\"1\"}", Store("SaveExamResults"));
+    }
+
+    [Fact]
+    public void UploadInTestModeTakesEachStudentsOwnProblemsAndSkipsResultsThatAreNotXml()
+    {
+        Seed(5400, new[] { new double[] { 2, 2 }, new double[] { 1, 1 }, new double[] { 0, 0 } });
+        site.Sql("update TESTSETTING set TESTMODE=1 where PAPERID=5400\ninsert into USERINFO (USERID, NAME, PWD) values (5400, 'u5400_0', 'x')");
+        site.Sql("update ANSWERSHEET set RESULTS='<PRESULT><PR PID=\"5402\" TYPE=\"1\"><RESULT SCORE=\"1\" SCORED=\"1\"/></PR></PRESULT>' where STUDENTID='u5400_1'");
+        site.Sql("update ANSWERSHEET set RESULTS='{\"5401\":0}' where STUDENTID='u5400_2'");
+        Assert.Equal(200, site.Get("/plugin/update.aspx?action=upload&paperID=5400").Status);
+        Assert.Equal(3, Convert.ToInt32(Record(5400, "STUDENTCOUNT")));
+        Assert.Equal(3, Convert.ToInt32(Record(5400, "STUDENTPROBLEMCOUNT")));
     }
 
     [Fact]

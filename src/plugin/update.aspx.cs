@@ -22,6 +22,12 @@ public partial class plugin_update : System.Web.UI.Page
         try
         {
             string action = Request["action"];
+            if (!string.IsNullOrEmpty(action) && !USERROLEManager.GetRoles(LoginChecker.GetUserID()).Contains(0))
+            {
+                NatureLogger.Log(LEVEL.ERROR, "update.aspx", "非法请求，非管理员！");
+                Response.StatusCode = 403;
+                return;
+            }
             if ("UpdateUserinfo".Equals(action))
             {
                 DBUpdater.Update_1_9_19_EncryptUSERINFO();
@@ -170,8 +176,9 @@ public partial class plugin_update : System.Web.UI.Page
             try
             {
                 FileInfo fileInfo = new FileInfo(fi);
-                string subDir = fileInfo.Directory.ToString().Substring(fileInfo.Directory.ToString().IndexOf(basepath) + basepath.Length+1);
+                string subDir = fileInfo.Directory.ToString().Substring(fileInfo.Directory.ToString().IndexOf(basepath) + basepath.Length).TrimStart('\\', '/');
                 string targetFile = Path.Combine(Path.Combine(targetpath,subDir), fileInfo.Name);
+                Directory.CreateDirectory(Path.GetDirectoryName(targetFile));
                 NatureLogger.Log(LEVEL.ERROR, "调试", "targetFile:" + targetFile);
                 fileInfo.CopyTo(targetFile, true);
                 result += "复制文件" + targetFile + "<br>";
@@ -363,7 +370,7 @@ public partial class plugin_update : System.Web.UI.Page
                     if (string.IsNullOrEmpty(answersheet.Results))
                     {
                         Response.Write("处理PaperID：" + paperid + "，StudentUserID：" + user + "，学生没有答案。<br>");
-                        return;
+                        continue;
 
                     }
                     string res_stu = PaperPreviewManager.ValidXmlString(answersheet.Results);
@@ -769,6 +776,7 @@ public partial class plugin_update : System.Web.UI.Page
 
         #region 把试卷结果保存到前面数据表中
         List<JsonObject> array = new List<JsonObject>();
+        bool success = true;
         if (!string.IsNullOrEmpty(results))
         {
             if (results.StartsWith("{"))
@@ -961,15 +969,16 @@ public partial class plugin_update : System.Web.UI.Page
             }
             catch(Exception ex)
             {
+                success = false;
                 NatureLogger.Log(LEVEL.ERROR, "GetTestResults", "无法获得试卷:"+paperID+"学生:"+userName+"的有效答案信息！");
             }
+            }
             JsonObject maxobj = new JsonObject();
-            maxobj.setAttribute("success", true);
+            maxobj.setAttribute("success", success);
             maxobj.setAttribute("data", array);
             maxobj.setAttribute("PaperSN", paper.SN);
             maxobj.setAttribute("UserName", userName);
             Response.Write(maxobj.ToString());
-            }
         }
         else
         {
@@ -1289,6 +1298,7 @@ public partial class plugin_update : System.Web.UI.Page
                     p.CreateID = Convert.ToInt32(DBUtil.DB2Value(reader["CreateID"], 0));
                     p.HideFlag = Convert.ToInt32(DBUtil.DB2Value(reader["HideFlag"], 0));
                     p.SN = (DBUtil.DB2Value(reader["SN"], "")).ToString();
+                    p.Problems = (DBUtil.DB2Value(reader["Problems"], "")).ToString();
                     if (handleString && string.IsNullOrEmpty(p.Problems))
                     {
                         string path = BLLUtil.GetPaperDataPath();
@@ -1383,7 +1393,7 @@ public partial class plugin_update : System.Web.UI.Page
                 json.setAttribute("testendtime", testEndTime.ToString("yyyy-MM-dd HH:mm:ss"));
                 TestSetting setting = CacheManager.GetCache_TestSetting(paperid);
 
-                json.setAttribute("testmode", setting.TestMode);
+                json.setAttribute("testmode", setting != null ? setting.TestMode : 0);
                 json.setAttribute("fullscore", Convert.ToDouble(row["TotalScore"]));
                 JAarray.Add(json);
             }
@@ -1842,7 +1852,7 @@ public partial class plugin_update : System.Web.UI.Page
                 0,
                 0,
                 0,
-                System.DateTime.Now,
+                dateSubmitted,
                 score,
                 0
                 );
@@ -1939,6 +1949,7 @@ public partial class plugin_update : System.Web.UI.Page
             #region 获取问题列表
             if (testMode > 0)
             {
+                PaperProblems = null;
                 int studentUserID = 0;
                 //获取用户编号
                 string studentUserIDSql = "select userid from userinfo where name=@name";
@@ -2025,6 +2036,7 @@ public partial class plugin_update : System.Web.UI.Page
                 if (results.StartsWith("{"))
                 {
                     NatureLogger.Log(LEVEL.WARNING, "特殊的results:", "paperID" + paperID + ",studentID:" + userName + ",results:" + results);
+                    continue;
                 }
 
                 System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
