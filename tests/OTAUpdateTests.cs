@@ -5,7 +5,7 @@ using System.Net;
 using System.Text;
 using Xunit;
 
-// OTAUpdate's checks: a signed-in administrator (role 0) with the day's code. The day's code is never computed here, so every request is refused.
+// The page's checks: every job needs a signed-in administrator (role 0); OTAUpdate also the day's code. The day's code is never computed here, so every OTAUpdate is refused.
 [Collection("site")]
 public class OTAUpdateTests
 {
@@ -23,6 +23,18 @@ public class OTAUpdateTests
             site.Sql("insert into USERINFO (USERID, NAME, PWD) values (@id, @name, @pwd)", ("id", id), ("name", name), ("pwd", "pwd8"));
             site.Sql("insert into USERROLE (USERID, ROLEID) values (@id, @role)", ("id", id), ("role", role));
         }
+    }
+
+    [Fact]
+    public void JobsRefuseAnyoneButAnAdministrator()
+    {
+        CookieContainer student = new CookieContainer();
+        site.Get("http://127.0.0.1:8090/signin.aspx?name=ota8student", student);
+        foreach (CookieContainer cookies in new[] { new CookieContainer(), student })
+        {
+            Assert.Equal(403, site.Get("/plugin/update.aspx?action=FinishPaperUpload&paperid=8100&papersn=P8100&studentcount=1&problemcount=1", cookies).Status);
+        }
+        Assert.Equal(0, System.Convert.ToInt32(site.Scalar("select count(*) from PAPERANALYSEUPLOADRECORD where PAPERID=8100")));
     }
 
     [Fact]
