@@ -280,12 +280,12 @@ public partial class plugin_update : System.Web.UI.Page
        
     }
 
-    private bool IsValidateFile_ZIP(HttpPostedFile files)
+    private bool IsValidateFile_ZIP(HttpPostedFile file)
     {
         string[] fileType = "rar,zip".Split(',');
         List<string> typeList = new List<string>(fileType);
-        string strExtentionName = files.FileName.Substring(files.FileName.LastIndexOf('.') + 1).ToLower();
-        string type = files.ContentType;
+        string strExtentionName = file.FileName.Substring(file.FileName.LastIndexOf('.') + 1).ToLower();
+        string type = file.ContentType;
         if (typeList.Contains(strExtentionName)  )
         {
             return true;
@@ -391,23 +391,23 @@ public partial class plugin_update : System.Web.UI.Page
                     int successTestResultCount = 0;
                     System.Xml.XmlNodeList studentResults = doc.DocumentElement.SelectNodes("//PRESULT/PR");
                     Dictionary<int, ProblemCache> cur_map = student_problems;
-                    foreach(System.Xml.XmlNode AppendChild in studentResults)
+                    foreach(System.Xml.XmlNode prNode in studentResults)
                     {
                         int p_stu_pid = 0;
 
                         try
                         {
-                            p_stu_pid = Convert.ToInt32(AppendChild.Attributes["PID"].Value);
+                            p_stu_pid = Convert.ToInt32(prNode.Attributes["PID"].Value);
                         }
                         catch (Exception ex)
                         {
-                            NatureLogger.Log(LEVEL.ERROR, "异常", "Anode:" + AppendChild.OuterXml);
+                            NatureLogger.Log(LEVEL.ERROR, "异常", "Anode:" + prNode.OuterXml);
                             throw ex;
                         }
                         ProblemCache p_cur_map = cur_map[p_stu_pid];
                         double score = Convert.ToDouble(p_cur_map.Mark);
                         
-                        System.Xml.XmlElement result_node = (System.Xml.XmlElement)AppendChild.SelectSingleNode("./RESULT");
+                        System.Xml.XmlElement result_node = (System.Xml.XmlElement)prNode.SelectSingleNode("./RESULT");
                         var scoreAttr = result_node.GetAttribute("SCORE");
                         var scoredAttr = result_node.GetAttribute("SCORED");
 
@@ -1350,7 +1350,7 @@ public partial class plugin_update : System.Web.UI.Page
                         and p.paperid not in (select paperid from testsetting where testmode<0)
                         order by p.paperid";
         db.Fill(paperTable, sqlTest);
-        List<JsonObject> JAarray = new List<JsonObject>();
+        List<JsonObject> papers = new List<JsonObject>();
         foreach (DataRow row in paperTable.Rows)
         {
             bool needUploaded = true;
@@ -1395,7 +1395,7 @@ public partial class plugin_update : System.Web.UI.Page
 
                 json.setAttribute("testmode", setting != null ? setting.TestMode : 0);
                 json.setAttribute("fullscore", Convert.ToDouble(row["TotalScore"]));
-                JAarray.Add(json);
+                papers.Add(json);
             }
         }
         sqlTest = @"select p.paperid,p.sn,p.TotalScore,p.PassingScore,p.hideflag,(select count(*) from answersheet where paperid=p.paperid ) as AnswerCount
@@ -1438,12 +1438,12 @@ public partial class plugin_update : System.Web.UI.Page
                 }
                 json.setAttribute("testmode", testMode);
                 json.setAttribute("fullscore", Convert.ToDouble(row["TotalScore"]));
-                JAarray.Add(json);
+                papers.Add(json);
             }
         }
         JsonObject retJson = new JsonObject();
         retJson.setAttribute("success", true);
-        retJson.setAttribute("data", JAarray);
+        retJson.setAttribute("data", papers);
         Response.Write(retJson.ToString());
     }
 
@@ -2290,17 +2290,17 @@ public partial class plugin_update : System.Web.UI.Page
         JsonArray array = new JsonArray();
         foreach (DataRow row in EXAMDATA_STUDENTS.Rows)
         {
-            JsonObject jArray = new JsonObject();
-            jArray.setAttribute("PaperSN", (DBUtil.DB2Value(row["PaperSN"], "")).ToString());
-            jArray.setAttribute("FromCustomerNumber", (DBUtil.DB2Value(row["FromCustomerNumber"], "")).ToString());
-            jArray.setAttribute("UserName", (DBUtil.DB2Value(row["UserName"], "")).ToString());
-            jArray.setAttribute("FinishedProblems", (DBUtil.DB2Value(row["FinishedProblems"], "")).ToString());
-            jArray.setAttribute("TotalProblems", (DBUtil.DB2Value(row["TotalProblems"], "")).ToString());
-            jArray.setAttribute("TimeSpell", (DBUtil.DB2Value(row["TimeSpell"], "")).ToString());
-            jArray.setAttribute("CommitTime", (DBUtil.DB2Value(row["CommitTime"], "")).ToString());
-            jArray.setAttribute("MaxScore", (DBUtil.DB2Value(row["MaxScore"], "")).ToString());
-            jArray.setAttribute("RankRate", (DBUtil.DB2Value(row["RankRate"], "")).ToString());
-            array.Add(jArray);
+            JsonObject jsonRow = new JsonObject();
+            jsonRow.setAttribute("PaperSN", (DBUtil.DB2Value(row["PaperSN"], "")).ToString());
+            jsonRow.setAttribute("FromCustomerNumber", (DBUtil.DB2Value(row["FromCustomerNumber"], "")).ToString());
+            jsonRow.setAttribute("UserName", (DBUtil.DB2Value(row["UserName"], "")).ToString());
+            jsonRow.setAttribute("FinishedProblems", (DBUtil.DB2Value(row["FinishedProblems"], "")).ToString());
+            jsonRow.setAttribute("TotalProblems", (DBUtil.DB2Value(row["TotalProblems"], "")).ToString());
+            jsonRow.setAttribute("TimeSpell", (DBUtil.DB2Value(row["TimeSpell"], "")).ToString());
+            jsonRow.setAttribute("CommitTime", (DBUtil.DB2Value(row["CommitTime"], "")).ToString());
+            jsonRow.setAttribute("MaxScore", (DBUtil.DB2Value(row["MaxScore"], "")).ToString());
+            jsonRow.setAttribute("RankRate", (DBUtil.DB2Value(row["RankRate"], "")).ToString());
+            array.Add(jsonRow);
         }
 
         var syncUrl = ConfigManager.GetConfig("SyncDataServerUrl");
@@ -2325,17 +2325,17 @@ public partial class plugin_update : System.Web.UI.Page
         JsonArray array = new JsonArray();
         foreach (DataRow row in EXAMDATA_RESULTS.Rows)
         {
-            JsonObject jArray = new JsonObject();
-            jArray.setAttribute("PaperSN", (DBUtil.DB2Value(row["PaperSN"], "")).ToString());
-            jArray.setAttribute("UserName", (DBUtil.DB2Value(row["UserName"], "")).ToString());
-            jArray.setAttribute("ProblemSN", (DBUtil.DB2Value(row["ProblemSN"], "")).ToString());
-            jArray.setAttribute("ProblemHash", (DBUtil.DB2Value(row["ProblemHash"], "")).ToString());
-            jArray.setAttribute("BasicType", (DBUtil.DB2Value(row["BasicType"], "")).ToString());
-            jArray.setAttribute("CourseSN", (DBUtil.DB2Value(row["CourseSN"], "")).ToString());
-            jArray.setAttribute("CourseCode", (DBUtil.DB2Value(row["CourseCode"], "")).ToString());
-            jArray.setAttribute("FullScore", (DBUtil.DB2Value(row["FullScore"], "")).ToString());
-            jArray.setAttribute("GetScore", (DBUtil.DB2Value(row["GetScore"], "")).ToString());
-            array.Add(jArray);
+            JsonObject jsonRow = new JsonObject();
+            jsonRow.setAttribute("PaperSN", (DBUtil.DB2Value(row["PaperSN"], "")).ToString());
+            jsonRow.setAttribute("UserName", (DBUtil.DB2Value(row["UserName"], "")).ToString());
+            jsonRow.setAttribute("ProblemSN", (DBUtil.DB2Value(row["ProblemSN"], "")).ToString());
+            jsonRow.setAttribute("ProblemHash", (DBUtil.DB2Value(row["ProblemHash"], "")).ToString());
+            jsonRow.setAttribute("BasicType", (DBUtil.DB2Value(row["BasicType"], "")).ToString());
+            jsonRow.setAttribute("CourseSN", (DBUtil.DB2Value(row["CourseSN"], "")).ToString());
+            jsonRow.setAttribute("CourseCode", (DBUtil.DB2Value(row["CourseCode"], "")).ToString());
+            jsonRow.setAttribute("FullScore", (DBUtil.DB2Value(row["FullScore"], "")).ToString());
+            jsonRow.setAttribute("GetScore", (DBUtil.DB2Value(row["GetScore"], "")).ToString());
+            array.Add(jsonRow);
         }
 
         var syncUrl = ConfigManager.GetConfig("SyncDataServerUrl");
