@@ -263,11 +263,10 @@ public partial class plugin_update : System.Web.UI.Page
             file.SaveAs(FileFullPath);
             //解压到目录
             
-            string zipFile = FileFullPath;
-            FileInfo zFileInfo = new FileInfo(zipFile);
+            FileInfo zFileInfo = new FileInfo(FileFullPath);
             string path = Path.Combine(zFileInfo.Directory.FullName, zFileInfo.Name.Substring(0, zFileInfo.Name.LastIndexOf('.')));
             ZipClass zc = new ZipClass();
-            zc.UnZip(zipFile, path);
+            zc.UnZip(FileFullPath, path);
             
             string targetpath = Server.MapPath("~/");
             string result = CopyFiles(path, targetpath, path);
@@ -285,7 +284,6 @@ public partial class plugin_update : System.Web.UI.Page
         string[] fileType = "rar,zip".Split(',');
         List<string> typeList = new List<string>(fileType);
         string strExtentionName = file.FileName.Substring(file.FileName.LastIndexOf('.') + 1).ToLower();
-        string type = file.ContentType;
         if (typeList.Contains(strExtentionName)  )
         {
             return true;
@@ -747,7 +745,7 @@ public partial class plugin_update : System.Web.UI.Page
                 else if ("answersheet_history".Equals(resultsFrom))
                 {
                     //如果是最大分答卷，从历史答卷数据库字段读取试卷有效数据
-                    string answerhistorysql = ("select PrivatePaper from answersheet_history where paperid=@paperid and studentid=@studentid and datesubmitted=@datesubmitted");
+                    string answerhistorysql = "select PrivatePaper from answersheet_history where paperid=@paperid and studentid=@studentid and datesubmitted=@datesubmitted";
                     object privatePaper = db.ExecuteScalar(answerhistorysql, db.MakeInParam("paperid", paperID), db.MakeInParam("studentid", userName), db.MakeInParam("datesubmitted", maxMarkDate));
                     privatePaper = DBUtil.DB2Value(privatePaper, null);
                     if (privatePaper != null)
@@ -835,7 +833,7 @@ public partial class plugin_update : System.Web.UI.Page
                         string coursecode = "";
                         List<COURSE> all_courses = COURSEManager.GetAllCourses();
                         COURSE c_temp = all_courses.Find(c => c.CourseID == courseID);
-                        if ((c_temp != null))
+                        if (c_temp != null)
                         {
                             bankSN = c_temp.SN;
                             coursecode = c_temp.CourseCode;
@@ -928,7 +926,7 @@ public partial class plugin_update : System.Web.UI.Page
                         string coursecode = "";
                         List<COURSE> all_courses = COURSEManager.GetAllCourses();
                         COURSE c_temp = all_courses.Find(c => c.CourseID == courseID);
-                        if ((c_temp != null))
+                        if (c_temp != null)
                         {
                             bankSN = c_temp.SN;
                             coursecode = c_temp.CourseCode;
@@ -1123,7 +1121,7 @@ public partial class plugin_update : System.Web.UI.Page
                 string studentID = Convert.ToString(stu["studentID"]);
                 DateTime dateSubmitted = Convert.ToDateTime(stu["DateSubmitted"]);
                 double score = Convert.ToDouble(stu["score"]);
-                string results = ((DBUtil.DB2Value(stu["Results"], ""))).ToString();
+                string results = DBUtil.DB2Value(stu["Results"], "").ToString();
                 if (string.IsNullOrEmpty(results))
                 {
                     results = FindResultsFromFile(paperID, studentID, Convert.ToDateTime(stu["DateSubmitted"]));
@@ -1155,7 +1153,7 @@ public partial class plugin_update : System.Web.UI.Page
                     {
                         rows[0]["MaxScore"] = score;
                         rows[0]["DateSubmitted"] = Convert.ToDateTime(stu["DateSubmitted"]);
-                        string results = ((DBUtil.DB2Value(stu["Results"], ""))).ToString();
+                        string results = DBUtil.DB2Value(stu["Results"], "").ToString();
                         if (string.IsNullOrEmpty(results))
                         {
                             results = FindResultsFromFile(paperID, studentID, Convert.ToDateTime(stu["DateSubmitted"]));
@@ -1167,7 +1165,7 @@ public partial class plugin_update : System.Web.UI.Page
                 }
                 else
                 {
-                    string results = ((DBUtil.DB2Value(stu["Results"], ""))).ToString();
+                    string results = DBUtil.DB2Value(stu["Results"], "").ToString();
                     if (string.IsNullOrEmpty(results))
                     {
                         results = FindResultsFromFile(paperID, studentID, Convert.ToDateTime(stu["DateSubmitted"]));
@@ -1199,7 +1197,7 @@ public partial class plugin_update : System.Web.UI.Page
                     {
                         rows[0]["MaxScore"] = score;
                         rows[0]["DateSubmitted"] = Convert.ToDateTime(stu["DateSubmitted"]);
-                        string results = ((DBUtil.DB2Value(stu["Results"], ""))).ToString();
+                        string results = DBUtil.DB2Value(stu["Results"], "").ToString();
                         if (string.IsNullOrEmpty(results))
                         {
                             results = FindResultsFromFile(paperID, studentID, Convert.ToDateTime(rows[0]["DateSubmitted"]));
@@ -1211,7 +1209,7 @@ public partial class plugin_update : System.Web.UI.Page
                 }
                 else
                 {
-                    string results = ((DBUtil.DB2Value(stu["Results"], ""))).ToString();
+                    string results = DBUtil.DB2Value(stu["Results"], "").ToString();
                     if (string.IsNullOrEmpty(results))
                     {
                         results = FindResultsFromFile(paperID, studentID, Convert.ToDateTime(stu["DateSubmitted"]));
@@ -1315,7 +1313,7 @@ public partial class plugin_update : System.Web.UI.Page
 
                     reader.Close();
                     reader.Dispose();
-                    HttpRuntime.Cache.Insert("Paper_" + paperID, p, null, DateTime.MaxValue, TimeSpan.FromMinutes(30));
+                    HttpRuntime.Cache.Insert(key, p, null, DateTime.MaxValue, TimeSpan.FromMinutes(30));
                     return p;
                 }
                 else
@@ -1328,7 +1326,7 @@ public partial class plugin_update : System.Web.UI.Page
         }
         else
         {
-            return HttpRuntime.Cache.Get("Paper_" + paperID) as PAPER;
+            return HttpRuntime.Cache.Get(key) as PAPER;
         }
     }
 
@@ -1975,7 +1973,7 @@ public partial class plugin_update : System.Web.UI.Page
             #endregion 获取问题列表
             #region 修改学生信息
             TestStudent stu_temp = studentsInPaper.Find(stu_ => stu_.UserName == userName);
-            if ((stu_temp != null))
+            if (stu_temp != null)
             {
                 stu["TimeSpell"] = stu_temp.TimeSpell;
                 stu["finishedProblems"] = stu_temp.FinishedProblems;
@@ -2087,7 +2085,7 @@ public partial class plugin_update : System.Web.UI.Page
                         string coursecode = "";
                         List<COURSE> all_courses = COURSEManager.GetAllCourses();
                         COURSE c_temp = all_courses.Find(c => c.CourseID == courseID);
-                        if ((c_temp != null))
+                        if (c_temp != null)
                         {
                             bankSN = c_temp.SN;
                             coursecode = c_temp.CourseCode;
@@ -2180,7 +2178,7 @@ public partial class plugin_update : System.Web.UI.Page
                         string coursecode = "";
                         List<COURSE> all_courses = COURSEManager.GetAllCourses();
                         COURSE c_temp = all_courses.Find(c => c.CourseID == courseID);
-                        if ((c_temp != null))
+                        if (c_temp != null)
                         {
                             bankSN = c_temp.SN;
                             coursecode = c_temp.CourseCode;
@@ -2369,9 +2367,8 @@ public partial class plugin_update : System.Web.UI.Page
         //如果版本号不一致也没有找到匹配的名称，则认为不是更新文件。
         List<COURSE> course_list = COURSEManager.GetAllCourses();
         List<JsonObject> online_courses = GetCloudCourseList(false);
-        foreach (COURSE c_temp in course_list)
+        foreach (COURSE curCourse in course_list)
         {
-            COURSE curCourse = c_temp;
             if (curCourse.CreateID > 0)
             {
                 continue;
@@ -2422,9 +2419,8 @@ public partial class plugin_update : System.Web.UI.Page
         HttpRuntime.Cache.Remove("all_course_list");
         //重新加载本地课程
         course_list = COURSEManager.GetAllCourses();
-        foreach (COURSE c_temp in course_list)
+        foreach (COURSE curCourse in course_list)
         {
-            COURSE curCourse = c_temp;
             //包含升级版课程，可能原来已经是3版了。
             if (curCourse.CreateID > 0)
             {
@@ -2512,7 +2508,6 @@ public partial class plugin_update : System.Web.UI.Page
             foreach (var item in msgResult.Items)
             {
                 JsonObject jobj = item as JsonObject;
-                JsonObject B = new JsonObject();
                 courses_list.Add(jobj);
             }
 
@@ -2616,9 +2611,8 @@ public partial class plugin_update : System.Web.UI.Page
         int courseID = 0;
         int maxRevision = -1;
         COURSE find = null;
-        foreach (COURSE c_temp in courses)
+        foreach (COURSE curCourse in courses)
         {
-            COURSE curCourse = c_temp;
             if (curCourse.CreateID > 0)
             {
                 continue;
